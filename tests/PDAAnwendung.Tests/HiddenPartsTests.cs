@@ -1,0 +1,60 @@
+using System;
+using System.Windows.Forms;
+using Xunit;
+
+namespace PDAAnwendung.Tests
+{
+    /// <summary>
+    /// The connection-test tab and the scene menu, which the start-up code takes away; their
+    /// handlers still do their work.
+    /// </summary>
+    public class HiddenPartsTests
+    {
+        [Fact]
+        public void TheConnectionTestCountsWhatWasSentAndEchoed()
+        {
+            using (Peer peer = new Peer(2145, '\n'))
+            using (FormHarness h = new FormHarness())
+            {
+                peer.Echo = true;
+                h.ConnectTcp();
+                ((ComboBox)h.Get("comboBoxTestMode")).SelectedIndex = 0;
+                ((TextBox)h.Get("textBoxTestBytes")).Text = "64";
+                ((TextBox)h.Get("textBoxTestDuration")).Text = "1";
+
+                h.Call("buttonTest_Click", null, EventArgs.Empty);
+
+                string sent = ((Label)h.Get("labelSendBytesErg")).Text;
+                string received = ((Label)h.Get("labelRecBytesErg")).Text;
+                int bytes = Convert.ToInt32(sent.Substring(0, sent.IndexOf(' ')));
+                Assert.True(bytes > 0 && bytes % 64 == 0, sent);
+                Assert.StartsWith(bytes + " Bytes / ", received);
+            }
+        }
+
+        [Fact]
+        public void SavingASceneSendsTheChannelsOfTheTickedDevices()
+        {
+            using (Peer peer = DeviceTests.DevicePeer("Coarse 0 1"))
+            using (FormHarness h = new FormHarness())
+            {
+                foreach (int channel in new int[] { 7, 8, 9, 20, 21, 22, 23, 24 })
+                    peer.Answer("GC " + channel, "CV " + channel + " 0\n");
+                string title = null;
+                h.Dialogs.Handle = delegate(Form scene)
+                {
+                    title = scene.Text;
+                    ((TextBox)FormHarness.Get(scene, "textBoxSceneName")).Text = "show1";
+                    ((CheckedListBox)FormHarness.Get(scene, "checkedListBoxDevices")).SetItemChecked(0, false);
+                    FormHarness.CallOn(scene, "buttonSaveScene_Click", null, EventArgs.Empty);
+                };
+                DeviceTests.OpenDevice(h, 0);
+
+                h.Call("menuItemSaveScene_Click", null, EventArgs.Empty);
+
+                Assert.Equal("Save scene", title);
+                Assert.True(peer.WaitForLine("SaveScene show1 20 21 22 23 24"));
+            }
+        }
+    }
+}
