@@ -63,7 +63,23 @@ def command_possibilities(level, parent):
     return ""
 
 
-class LightHandler(socketserver.BaseRequestHandler):
+class CommandHandler(socketserver.BaseRequestHandler):
+    """Reads the client's commands, each ending in DELIMITER, and hands each to command()."""
+    DELIMITER = b"\n"
+
+    def handle(self):
+        data = b""
+        while True:
+            chunk = self.request.recv(4096)
+            if not chunk:
+                return
+            data += chunk
+            while self.DELIMITER in data:
+                line, data = data.split(self.DELIMITER, 1)
+                self.command(line.decode("latin-1").rstrip("\r"))
+
+
+class LightHandler(CommandHandler):
     def setup(self):
         self.notify = None          # (first, last) channel while notifications are on
         with lock:
@@ -79,17 +95,6 @@ class LightHandler(socketserver.BaseRequestHandler):
             self.request.sendall(text.encode("latin-1"))
         except OSError:
             pass
-
-    def handle(self):
-        data = b""
-        while True:
-            chunk = self.request.recv(4096)
-            if not chunk:
-                return
-            data += chunk
-            while b"\n" in data:
-                line, data = data.split(b"\n", 1)
-                self.command(line.decode("latin-1").rstrip("\r"))
 
     def command(self, line):
         log("light < " + line)
@@ -173,24 +178,15 @@ class Media:
 media = Media()
 
 
-class MediaHandler(socketserver.BaseRequestHandler):
+class MediaHandler(CommandHandler):
+    DELIMITER = b"|"
+
     def setup(self):
         self.rate = 0
         log("media: client %s:%d" % self.client_address)
 
     def finish(self):
         self.rate = 0
-
-    def handle(self):
-        data = b""
-        while True:
-            chunk = self.request.recv(4096)
-            if not chunk:
-                return
-            data += chunk
-            while b"|" in data:
-                cmd, data = data.split(b"|", 1)
-                self.command(cmd.decode("latin-1").strip())
 
     def command(self, line):
         log("media < " + line)

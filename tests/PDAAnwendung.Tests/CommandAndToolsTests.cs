@@ -44,19 +44,6 @@ namespace PDAAnwendung.Tests
         }
 
         [Fact]
-        public void AnEmptyCommandListShowsTheReceiveWarning()
-        {
-            using (Peer peer = new Peer(2145, '\n'))
-            using (FormHarness h = new FormHarness())
-            {
-                h.ConnectTcp();
-                h.SelectTab("tabPageCommand");
-                Assert.True(FormHarness.WaitFor(delegate { return h.Dialogs.Shown.Count == 1; }));
-                Assert.Equal("Error: The command list could not be received.", h.Dialogs.Shown[0]);
-            }
-        }
-
-        [Fact]
         public void TheDipSwitchesFollowTheNumberAndAClickChangesIt()
         {
             using (FormHarness h = new FormHarness())

@@ -71,16 +71,18 @@ namespace PDAAnwendung.Tests
             }
         }
 
-        [Fact]
-        public void AnEmptyDeviceListShowsTheReceiveWarning()
+        [Theory]
+        [InlineData("tabPageDevice", "Error: The devices could not be received.")]
+        [InlineData("tabPageCommand", "Error: The command list could not be received.")]
+        public void AnEmptyAnswerShowsTheReceiveWarning(string page, string warning)
         {
             using (Peer peer = new Peer(2145, '\n'))
             using (FormHarness h = new FormHarness())
             {
                 h.ConnectTcp();
-                h.SelectTab("tabPageDevice");
+                h.SelectTab(page);
                 Assert.True(FormHarness.WaitFor(delegate { return h.Dialogs.Shown.Count == 1; }));
-                Assert.Equal("Error: The devices could not be received.", h.Dialogs.Shown[0]);
+                Assert.Equal(warning, h.Dialogs.Shown[0]);
                 Assert.Empty(h.Form.comboBoxDevices.Items);
             }
         }
