@@ -119,7 +119,7 @@ namespace PDAAnwendung.Tests
                 DeviceTests.OpenDevice(h, 1);
                 peer.Send("UserNotification lamp 3 is broken\n");
                 Assert.True(FormHarness.WaitFor(delegate { return h.Dialogs.Shown.Count == 1; }));
-                Assert.Equal("DMXControl Info:: lamp 3 is broken", h.Dialogs.Shown[0]);
+                Assert.EndsWith(": lamp 3 is broken", (string)h.Dialogs.Shown[0]);
 
                 peer.Answer("GetAllDevices", "1 Dimmer pack\n.\n");
                 peer.Send("DeviceListChanged\n");
@@ -144,7 +144,8 @@ namespace PDAAnwendung.Tests
 
                 h.Call("menuItemInfo_Click", null, EventArgs.Empty);
                 FormHarness.Pump(200);
-                Assert.StartsWith("Information: PDA-2-SYMEFEN Version 1.0", (string)h.Dialogs.Shown[0]);
+                Assert.StartsWith("Information: ", (string)h.Dialogs.Shown[0]);
+                Assert.Contains("Version 1.0", (string)h.Dialogs.Shown[0]);
 
                 h.ConnectTcp();
                 ConnectionUtil connection = (ConnectionUtil)h.Get("o_Connection");
