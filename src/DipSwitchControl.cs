@@ -55,6 +55,9 @@ namespace PDAAnwendung
 
 		protected override void OnPaint(PaintEventArgs pe)
 		{
+			// The layout is taken from the whole control, even when only a part of it is repainted.
+			pe = new PaintEventArgs(pe.Graphics, this.ClientRectangle);
+
 			// Splits the width into DipCount+2 equal columns: column 0 holds the "On" label and
 			// columns 1..DipCount hold the switches, e.g. 120 px with 10 switches gives 10 px
 			// columns.
@@ -72,6 +75,8 @@ namespace PDAAnwendung
 			DrawText(pe);
 			DrawArrow(pe);
 			
+			// The background has covered every switch, so the cache of drawn switches is emptied.
+			Array.Clear(this.switchPos, 0, this.switchPos.Length);
 			DrawSwitches(pe);
 			base.OnPaint(pe);
 		}
@@ -84,6 +89,7 @@ namespace PDAAnwendung
 			pe.Graphics.DrawString("Control to small", font, b, pe.ClipRectangle);
 
 			b.Dispose();
+			font.Dispose();
 		}
 
 		private void DrawBackground(PaintEventArgs pe)
@@ -121,6 +127,7 @@ namespace PDAAnwendung
 			}
 
 			b.Dispose();
+			font.Dispose();
 		}
 
 		private void ClearSwitch(PaintEventArgs pe, int index)
@@ -224,7 +231,10 @@ namespace PDAAnwendung
 	
 				this.i_SwitchValue = value;
 
-				this.DrawSwitches(this.CreateGraphics(), this.ClientRectangle);
+				using (Graphics g = this.CreateGraphics())
+				{
+					this.DrawSwitches(g, this.ClientRectangle);
+				}
 			}
 		}
 
@@ -307,6 +317,8 @@ namespace PDAAnwendung
 				else
 				{
 					this.i_DipCount = value;
+					// Bits above the new count are dropped, as Value accepts no more.
+					this.i_SwitchValue &= (1 << value) - 1;
 					// The per-switch arrays are reallocated to the new count; the Refresh that
 					// follows forces all switches to redraw.
 					this.dipRectangles = new Rectangle[value];
@@ -430,6 +442,7 @@ namespace PDAAnwendung
 						this.switchSelected[index] = true;
 
 						p.Dispose();
+						gr.Dispose();
 					}
 				}
 				else
@@ -437,7 +450,10 @@ namespace PDAAnwendung
 					if(this.switchSelected[index])
 					{
 						Brush b = new SolidBrush(Color.White);
-						this.CreateGraphics().FillRectangle(b, this.dipRectangles[index]);
+						Graphics gr = this.CreateGraphics();
+						gr.FillRectangle(b, this.dipRectangles[index]);
+						gr.Dispose();
+						b.Dispose();
 						this.switchSelected[index] = false;
 					}
 				}

@@ -226,8 +226,8 @@ namespace PDAAnwendung
         {
             try
             {
-                // A null selection (e.g. after the list is cleared) ends the handler; any
-                // exception while showing the device is swallowed.
+                // A null selection (e.g. after the list is cleared) ends the handler; an exception
+                // while showing the device is shown as an error.
                 Device dev = (Device)this.comboBoxDevices.SelectedItem;
 
                 if (dev == null)
@@ -248,8 +248,9 @@ namespace PDAAnwendung
 
                 this.buttonAddress.Visible = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, this.language.GetTranslation("wordError"));
             }
         }
 
@@ -851,7 +852,7 @@ namespace PDAAnwendung
 
             for (int i = 0; i < DMX_CHANNEL_COUNT; i++)
             {
-                channel[i] = this.listViewChannels.Items[i].SubItems[0].Text;
+                channel[i] = this.listViewChannels.Items[i].SubItems[1].Text;
             }
 
             SceneForm f = new SceneForm(devices, channel, this.Connection, this.language);

@@ -51,6 +51,8 @@ namespace PDAAnwendung
         public void SetDeviceReceiveChannels(Device d)
         {
             bool valueChange = save.GetSetting("receiveControlChanges").ToLower().Equals("yes");
+            if (!valueChange)
+                return;
             string cmd = "StartChannelNotification " + d.Startadress + " " +
                 (d.Startadress + d.Channelcount - 1) + "\n";
             Connection.SendCommandNoReply(cmd);
@@ -557,7 +559,9 @@ namespace PDAAnwendung
             {
                 if (form.tabControlDevices.TabPages[i] != form.tabPageD1)
                 {
+                    TabPage page = form.tabControlDevices.TabPages[i];
                     form.tabControlDevices.TabPages.RemoveAt(i);
+                    page.Dispose();
                     i--;
                 }
             }
@@ -566,7 +570,10 @@ namespace PDAAnwendung
             {
                 Control c = form.tabPageD1.Controls[i];
                 if (controlRemovable(c))
+                {
                     form.tabPageD1.Controls.Remove(c);
+                    c.Dispose();
+                }
             }
         }
         #endregion

@@ -8,7 +8,7 @@ using PDAAnwendung.Utils;
 namespace PDAAnwendung
 {
 	/// <summary>
-	/// Speichert eine Szene: Name und Geräte wählen, der Server merkt sich die Werte ihrer Kanäle.
+	/// Speichert eine Szene: Name und Geräte wählen, der Server bekommt die Werte ihrer Kanäle.
 	/// </summary>
 	public class SceneForm : Form
 	{
@@ -23,7 +23,7 @@ namespace PDAAnwendung
 		private ConnectionUtil connection;
 
 		/// <summary>
-		/// channel[i] is the entry of DMX channel i + 1, as the channel list shows it.
+		/// channel[i] is the value of DMX channel i + 1, as the channel list shows it.
 		/// </summary>
 		public SceneForm(Device[] devices, string[] channel, ConnectionUtil connection, MultiLanguageHelper language)
 		{
@@ -80,8 +80,8 @@ namespace PDAAnwendung
 		}
 
 		/// <summary>
-		/// Sends "SaveScene name" with the channel entries of every ticked device, e.g.
-		/// "SaveScene show1 10 11 12\n".
+		/// Sends "SaveScene name" with channel and value of every channel of every ticked device,
+		/// e.g. "SaveScene show1 10 255 11 0\n".
 		/// </summary>
 		private void buttonSaveScene_Click(object sender, EventArgs e)
 		{
@@ -91,7 +91,7 @@ namespace PDAAnwendung
 			{
 				foreach (DeviceChannel c in d)
 				{
-					command += " " + this.channel[c.AbsolutChannel - 1];
+					command += " " + c.AbsolutChannel + " " + this.channel[c.AbsolutChannel - 1];
 				}
 			}
 

@@ -120,7 +120,7 @@ class LightHandler(CommandHandler):
             elif cmd == "CommandLineCommand":
                 self.send("OK " + " ".join(args) + "\n")
             elif cmd == "SaveScene":
-                scenes[args[0]] = dict((int(c), values[int(c)]) for c in args[1:])
+                scenes[args[0]] = dict((int(c), int(v)) for c, v in zip(args[1::2], args[2::2]))
                 log("light: scene %s = %s" % (args[0], scenes[args[0]]))
             elif cmd in ("RunCommand", "CommandBoxCommand"):
                 pass

@@ -30,7 +30,7 @@ namespace PDAAnwendung.Connection
 	private UdpClient udpClient;
 	private Thread udpThread;
 
-	private Queue udpBuffer = new Queue();
+	private Queue udpBuffer = Queue.Synchronized(new Queue());
 	private bool udpOpen = false;
 
         private CommandBuffer.ProcessCommandDelegate tcProcess;
@@ -243,10 +243,8 @@ namespace PDAAnwendung.Connection
 		// Pending partial commands from an earlier connection are dropped before reconnecting.
 		comBuffer.Clear();
 
-		if (socket.Connected)
-		{			
-			socket.Close();
-		}
+		// The old socket is closed whether or not it was connected, so its handle is released.
+		socket.Close();
 
 		// A fresh socket is needed because a closed Socket cannot be reconnected.
 		socket = getSocketInstance();
@@ -420,9 +418,10 @@ namespace PDAAnwendung.Connection
 			return null;
 		}
 
-		// In Poll mode this spins on the UI thread without sleeping or a timeout until at least as
-		// many bytes as were sent have arrived; it never returns if the echo is shorter or lost.
-		do {} while (mode == PollTest.TestMode.Poll && socket.Available < Poll.Length);
+		// In Poll mode this spins on the UI thread until at least as many bytes as were sent have
+		// arrived, for no longer than the response time (waitRounds * responseWaitTime ms).
+		DateTime timeout = DateTime.Now.AddMilliseconds(waitRounds * responseWaitTime);
+		do {} while (mode == PollTest.TestMode.Poll && socket.Available < Poll.Length && DateTime.Now < timeout);
 		
 		// Burst mode does not wait and returns only what has already arrived, or null when nothing
 		// has.
@@ -487,8 +486,12 @@ namespace PDAAnwendung.Connection
 	    }
 	    catch (ObjectDisposedException)
 	    {
-	        socket = getSocketInstance();
-	        Connect();
+	        // A socket the user closed by disconnecting is not reconnected.
+	        if (b_Connected)
+	        {
+	            socket = getSocketInstance();
+	            Connect();
+	        }
 	    }
 	    catch (System.Exception e)
 	    {
@@ -590,7 +593,7 @@ namespace PDAAnwendung.Connection
 	}
 
 	/// <summary>
-	/// Runs on its own thread and shares the non-synchronised udpBuffer with the timer callback on
+	/// Runs on its own thread and shares the synchronised udpBuffer with the timer callback on
 	/// the UI thread.
 	/// </summary>
 	private void UdpThreadRun()

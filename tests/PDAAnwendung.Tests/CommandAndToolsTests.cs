@@ -57,6 +57,17 @@ namespace PDAAnwendung.Tests
                 dip.Refresh();
                 FormHarness.Pump(100);
 
+                // a repaint of the right half alone draws the switches where they belong
+                Rectangle[] knobs = (Rectangle[])((Rectangle[])FormHarness.Get(dip, "dipRectangles")).Clone();
+                using (Bitmap bitmap = new Bitmap(dip.Width, dip.Height))
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    FormHarness.CallOn(dip, "OnPaint", new PaintEventArgs(g, new Rectangle(dip.Width / 2, 0, dip.Width / 2, dip.Height)));
+                    Rectangle last = knobs[9];
+                    Assert.Equal(Color.White.ToArgb(), bitmap.GetPixel(last.X + last.Width / 2, last.Y + last.Height / 2).ToArgb());
+                }
+                Assert.Equal(knobs, (Rectangle[])FormHarness.Get(dip, "dipRectangles"));
+
                 // switch 2 (bit 1) is off: a click on its knob turns it on
                 Rectangle knob = ((Rectangle[])FormHarness.Get(dip, "dipRectangles"))[1];
                 FormHarness.CallOn(dip, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, knob.X + 1, knob.Y + 1, 0));

@@ -71,6 +71,45 @@ namespace PDAAnwendung.Tests
             }
         }
 
+        [Fact]
+        public void WithoutControlChangesNoChannelNotificationIsAsked()
+        {
+            using (Peer peer = DevicePeer("No"))
+            using (FormHarness h = new FormHarness("receiveControlChanges", "No"))
+            {
+                OpenDevice(h, 0);
+                Assert.True(peer.WaitForLine("GC 9"));
+                Assert.DoesNotContain("StartChannelNotification 7 9", peer.Lines);
+            }
+        }
+
+        [Fact]
+        public void ADisconnectWhileTheDevicesAreFetchedStays()
+        {
+            using (Peer peer = DevicePeer("No"))
+            using (FormHarness h = new FormHarness())
+            {
+                h.ConnectTcp();
+                // the user presses Disconnect while the list waits between two devices
+                Timer user = new Timer();
+                user.Interval = 1;
+                user.Tick += delegate
+                {
+                    if (Array.IndexOf(peer.Lines, "GetDeviceInfo 1") >= 0)
+                    {
+                        user.Enabled = false;
+                        h.Call("buttonConnect_Click", null, EventArgs.Empty);
+                    }
+                };
+                user.Enabled = true;
+                h.SelectTab("tabPageDevice");
+                FormHarness.Pump(1500);
+
+                Assert.False(user.Enabled);
+                Assert.Equal("Connect", ((Button)h.Get("buttonConnect")).Text);
+            }
+        }
+
         [Theory]
         [InlineData("tabPageDevice", "Error: The devices could not be received.")]
         [InlineData("tabPageCommand", "Error: The command list could not be received.")]

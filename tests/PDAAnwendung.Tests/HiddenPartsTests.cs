@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -29,6 +30,16 @@ namespace PDAAnwendung.Tests
                 int bytes = Convert.ToInt32(sent.Substring(0, sent.IndexOf(' ')));
                 Assert.True(bytes > 0 && bytes % 64 == 0, sent);
                 Assert.StartsWith(bytes + " Bytes / ", received);
+
+                // an echo that never comes ends the wait after the response time (2 s); a late
+                // one, 4 s on, is not counted
+                peer.Echo = false;
+                Thread late = new Thread(new ThreadStart(delegate { Thread.Sleep(4000); peer.Send(new string('x', 64)); }));
+                late.Start();
+                h.Call("buttonTest_Click", null, EventArgs.Empty);
+                late.Join();
+                Assert.StartsWith("64 Bytes / ", ((Label)h.Get("labelSendBytesErg")).Text);
+                Assert.StartsWith("0 Bytes / ", ((Label)h.Get("labelRecBytesErg")).Text);
             }
         }
 
@@ -39,7 +50,7 @@ namespace PDAAnwendung.Tests
             using (FormHarness h = new FormHarness())
             {
                 foreach (int channel in new int[] { 7, 8, 9, 20, 21, 22, 23, 24 })
-                    peer.Answer("GC " + channel, "CV " + channel + " 0\n");
+                    peer.Answer("GC " + channel, "CV " + channel + " " + 2 * channel + "\n");
                 string title = null;
                 h.Dialogs.Handle = delegate(Form scene)
                 {
@@ -53,7 +64,7 @@ namespace PDAAnwendung.Tests
                 h.Call("menuItemSaveScene_Click", null, EventArgs.Empty);
 
                 Assert.Equal("Save scene", title);
-                Assert.True(peer.WaitForLine("SaveScene show1 20 21 22 23 24"));
+                Assert.True(peer.WaitForLine("SaveScene show1 20 40 21 42 22 44 23 46 24 48"));
             }
         }
     }
