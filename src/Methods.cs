@@ -17,8 +17,7 @@ namespace PDAAnwendung
         
         #region members
         private const bool MAKE_FULL_FETCH = false;
-        private const int channelCountTotal = 512;
-        private const int timecodePort = 20;
+        private const int channelCountTotal = Form1.DMX_CHANNEL_COUNT;
 
         private ConnectionUtil connection;
         private SettingsSaveHelper save;
@@ -380,24 +379,24 @@ namespace PDAAnwendung
             int left = 8;
             int height = 30;
 
-            TabPage comboBoxTab = form.tabPageC1;
-            int width = (comboBoxTab.Width - 2 * margin - 16) / 3;
+            TabPage commandBoxTab = form.tabPageC1;
+            int width = (commandBoxTab.Width - 2 * margin - 16) / 3;
 
             foreach (CommandBoxCommand cmd in buttons)
             {
                 //Check if new button can be placed in line
-                if (comboBoxTab.Width - left < 65)
+                if (commandBoxTab.Width - left < 65)
                 {
                     left = 8;
                     top += height + yMargin;
                 }
 
                 //Check if TabPage is big enaugh
-                if (comboBoxTab.Height - top < 55)
+                if (commandBoxTab.Height - top < 55)
                 {
-                    comboBoxTab = new TabPage();
-                    form.tabControlComBoxes.TabPages.Add(comboBoxTab);
-                    comboBoxTab.Text = form.tabControlComBoxes.TabPages.Count.ToString();
+                    commandBoxTab = new TabPage();
+                    form.tabControlComBoxes.TabPages.Add(commandBoxTab);
+                    commandBoxTab.Text = form.tabControlComBoxes.TabPages.Count.ToString();
                     left = top = 8;
                 }
 
@@ -405,7 +404,7 @@ namespace PDAAnwendung
                 cmd.Left = left;
                 cmd.Width = width;
                 cmd.Height = height;
-                comboBoxTab.Controls.Add(cmd);
+                commandBoxTab.Controls.Add(cmd);
                 left += width + margin;
             }
         }
@@ -487,24 +486,24 @@ namespace PDAAnwendung
         #region device controll operations
         public void DisplayDeviceControls(Device d)
         {
-            int vdistanceX = 2;
-            int vdistanceY = 15;
+            int distanceY = 2;
+            int distanceX = 15;
             int top = 50;
             int left = 8;
             int startTop = 50;
             int startLeft = 8;
-            int width = 30;
-            int childHeight = 105;
+            int sliderHeight = 30;
+            int childWidth = 105;
 
             clearDeviceControls();
 
             if (d.PanTilt != Device.PanTiltState.No)
             {
                 PositionControl pControl = new PositionControl(Connection, d.GetPanTiltChannels());
-                pControl.Height = childHeight; pControl.Width = childHeight;
+                pControl.Height = childWidth; pControl.Width = childWidth;
                 pControl.Left = left; pControl.Top = top;
                 form.tabPageD1.Controls.Add(pControl);
-                top += pControl.Height + vdistanceX + 1;
+                top += pControl.Height + distanceY + 1;
             }
 
             TabPage tabPage = form.tabPageD1;
@@ -515,7 +514,7 @@ namespace PDAAnwendung
                     if (tabPage.Height - top < 50)
                     {
                         top = startTop;
-                        left += childHeight + vdistanceY;
+                        left += childWidth + distanceX;
                     }
 
                     if (tabPage.Width - left < 110)
@@ -529,24 +528,24 @@ namespace PDAAnwendung
 
                     Label l = new Label();
                     l.Top = top; l.Left = left;
-                    l.Text = deviceChannel.Name; l.Width = childHeight;
-                    top += l.Height + vdistanceX;
+                    l.Text = deviceChannel.Name; l.Width = childWidth;
+                    top += l.Height + distanceY;
                     tabPage.Controls.Add(l);
 
                     if (deviceChannel.UsedControl == DeviceChannel.ChannelControl.Slider)
                     {
                         SliderControl slider = new SliderControl(deviceChannel, Connection);
                         slider.Top = top; slider.Left = left;
-                        slider.Width = childHeight; slider.Height = width;
-                        top += slider.Height + vdistanceX;
+                        slider.Width = childWidth; slider.Height = sliderHeight;
+                        top += slider.Height + distanceY;
                         tabPage.Controls.Add(slider);
                     }
                     else if (deviceChannel.UsedControl == DeviceChannel.ChannelControl.Dropdown)
                     {
                         DropdownControl dropdown = new DropdownControl(deviceChannel, Connection);
                         dropdown.Top = top; dropdown.Left = left;
-                        dropdown.Width = childHeight;
-                        top += dropdown.Height + vdistanceX;
+                        dropdown.Width = childWidth;
+                        top += dropdown.Height + distanceY;
                         tabPage.Controls.Add(dropdown);
                     }
                 }
@@ -630,20 +629,20 @@ namespace PDAAnwendung
             string[] CMD = code.Split(delimiter);
             try
             {
-                int highScroolValue = Convert.ToInt32(CMD[1]);
+                int position = Convert.ToInt32(CMD[1]);
 
                 mcTimecodeChange = true;
-                if (highScroolValue >= form.hScrollBarMCPos.Minimum && highScroolValue <= form.hScrollBarMCPos.Maximum)
-                    form.hScrollBarMCPos.Value = highScroolValue;
+                if (position >= form.hScrollBarMCPos.Minimum && position <= form.hScrollBarMCPos.Maximum)
+                    form.hScrollBarMCPos.Value = position;
 
                 Application.DoEvents();
                 mcTimecodeChange = false;
 
                 //Display Time Position
                 char[] delimiter2 = { ',' };
-                string[] code2 = CMD[0].Split(delimiter2);
-                if (code2.Length > 0)
-                    DisplayTimePos(Convert.ToInt32(code2[0]));
+                string[] secondsAndFrame = CMD[0].Split(delimiter2);
+                if (secondsAndFrame.Length > 0)
+                    DisplayTimePos(Convert.ToInt32(secondsAndFrame[0]));
             }
             catch {}
         }
@@ -652,12 +651,12 @@ namespace PDAAnwendung
         {
             char[] delimiter = { '>' };
             info = info.Replace("\r", "").Replace("\n", "");
-            string[] info2 = info.Split(delimiter);
-            if (info2.Length == 3)
+            string[] fields = info.Split(delimiter);
+            if (fields.Length == 3)
             {
                 try
                 {
-                    int id = Convert.ToInt32(info2[0]) - 1;
+                    int id = Convert.ToInt32(fields[0]) - 1;
                     while (id >= form.listViewMCItems.Items.Count)
                         form.listViewMCItems.Items.Add(new ListViewItem());
 
@@ -668,7 +667,7 @@ namespace PDAAnwendung
 
                     for (int i = 0; i < 3; i++)
                     {
-                        form.listViewMCItems.Items[id].SubItems[i].Text = info2[i];
+                        form.listViewMCItems.Items[id].SubItems[i].Text = fields[i];
                     }
                 }
                 catch { }
@@ -679,13 +678,13 @@ namespace PDAAnwendung
         {
             char[] delimiter = { '>' };
             info = info.Replace("\r", "").Replace("\n", "");
-            string[] info2 = info.Split(delimiter);
-            if (info2.Length == 2)
+            string[] fields = info.Split(delimiter);
+            if (fields.Length == 2)
             {
                 try
                 {
-                    int id = Convert.ToInt32(info2[0]);
-                    serverList.Add(info2[1], id);
+                    int id = Convert.ToInt32(fields[0]);
+                    serverList.Add(fields[1], id);
                 }
                 catch { }
             }
@@ -713,7 +712,7 @@ namespace PDAAnwendung
         {
             if (Connection != null && Connection.HasMCConnection && Connection.MCConnection.Connected && !tcChangeMsgEnabled)
             {
-                string cmd = "tcenable " + timecodePort + "|";
+                string cmd = "tcenable " + ConnectionUtil.MC_TCUdpFrequency + "|";
                 Connection.MCConnection.SendCommandNoReply(cmd);
                 Connection.MCConnection.OpenTimecodePort();
                 tcChangeMsgEnabled = true;
@@ -786,8 +785,7 @@ namespace PDAAnwendung
                     Application.DoEvents();
                     trackBarChannelValueChange = false;
                 }
-                int selTab = form.mainTabControl.SelectedIndex;
-                if (selTab == 1)
+                if (form.mainTabControl.SelectedIndex == 1)
                     SetDeviceChannelControl(key, value);
             }
         }
