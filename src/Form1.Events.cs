@@ -448,9 +448,9 @@ namespace PDAAnwendung
             }
             else
             {
-                string conretn = this.Connection.Connect();
-                if (!conretn.Equals("OK"))
-                    MessageBox.Show(conretn, this.language.GetTranslation("wordError"));
+                string result = this.Connection.Connect();
+                if (!result.Equals("OK"))
+                    MessageBox.Show(result, this.language.GetTranslation("wordError"));
             }
         }
 

@@ -37,31 +37,31 @@ namespace PDAAnwendung.Connection
 			receiveTimer.Tick += new EventHandler(receiveTimer_Tick);
 
 			//waiting time for response
-			int p = save.GetSettingInt("serialResponseTime");
-			if(p > 0)
+			int responseTime = save.GetSettingInt("serialResponseTime");
+			if(responseTime > 0)
 			{
 				// The saved value is the total reply wait in ms and is split over waitRounds
 				// sleeps, e.g. 2000 ms over 40 rounds gives 50 ms each.
-				responseWaitTime = p / waitRounds;
+				responseWaitTime = responseTime / waitRounds;
 			}
 
  			//panel für serielle Verbindung
 			form.panelConUtil.Controls.Clear();
 			//label "Serial connection"
-			System.Windows.Forms.Label com = new System.Windows.Forms.Label();
+			System.Windows.Forms.Label label = new System.Windows.Forms.Label();
 			
-			com.Text = language.GetTranslation("labelSerialConnection");
-			com.Top = 5;
-			com.Left = 5;
-			com.Width = form.panelConUtil.Width - 2* com.Left;
+			label.Text = language.GetTranslation("labelSerialConnection");
+			label.Top = 5;
+			label.Left = 5;
+			label.Width = form.panelConUtil.Width - 2* label.Left;
 
 			//combobox	COM-Port
 			System.Windows.Forms.ComboBox cbPort = new System.Windows.Forms.ComboBox();
 			cbPort.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			cbPort.Text = "";
-			cbPort.Top = com.Top + 20;
-			cbPort.Left = com.Left;
-			cbPort.Width = com.Width;
+			cbPort.Top = label.Top + 20;
+			cbPort.Left = label.Left;
+			cbPort.Width = label.Width;
 			// loop for COM's 	
 			for(int i=1; i < 10; i++)
 			{
@@ -98,7 +98,7 @@ namespace PDAAnwendung.Connection
 				cbBaudRate.SelectedItem = save.GetSetting("tcpLastUsedBaudrate");
 			}
 
-			form.panelConUtil.Controls.Add(com);
+			form.panelConUtil.Controls.Add(label);
 			form.panelConUtil.Controls.Add(cbPort);
 			form.panelConUtil.Controls.Add(cbBaudRate);
 
@@ -336,14 +336,14 @@ namespace PDAAnwendung.Connection
 				}
 				
 				// Bytes are widened to chars one to one, the same as ByteToString.
-				char[] tmp = new char[data.Length];
+				char[] receivedData = new char[data.Length];
 
 				for(int i=0; i<data.Length; i++)
 				{
-					tmp[i] = (char)data[i];
+					receivedData[i] = (char)data[i];
 				}
 
-				this.comBuffer.AddChars(tmp);
+				this.comBuffer.AddChars(receivedData);
 				// The buffer splits on the delimiter and passes complete commands on to the form.
 				this.comBuffer.executePendingCommands();
 			}

@@ -57,17 +57,17 @@ namespace PDAAnwendung.Connection
 		this.save = save;
 
 		// A setting of zero or less keeps the inherited responseWaitTime and 40 rounds.
-		int temp = save.GetSettingInt("tcpResponseTime");
-		if (temp > 0)
+		int responseTime = save.GetSettingInt("tcpResponseTime");
+		if (responseTime > 0)
 		{
 		    // Splits the total response time into waitRounds polls. Example: 2000 ms over 40
 		    // rounds gives 50 ms per round; 300 ms would give 7 ms, so the round is raised to 10
 		    // ms and the count becomes 30, keeping the total near the setting.
-		    responseWaitTime = temp / waitRounds;
+		    responseWaitTime = responseTime / waitRounds;
 		    if (responseWaitTime < 10)
 		    {		    
 		        responseWaitTime = 10;
-		        waitRounds = temp / 10;
+		        waitRounds = responseTime / 10;
 		    }		    
 		}
 
@@ -84,27 +84,27 @@ namespace PDAAnwendung.Connection
 	{
 		// Replaces any controls left by a previously chosen connection type.
 		form.panelConUtil.Controls.Clear();
-		Label temp = new Label();
-		temp.Text = language.GetTranslation("labelTCPConnection");
-		temp.Top =0;
-		temp.Left = 5;
-		temp.Width = form.panelConUtil.Width - 2 * temp.Left;		
+		Label label = new Label();
+		label.Text = language.GetTranslation("labelTCPConnection");
+		label.Top =0;
+		label.Left = 5;
+		label.Width = form.panelConUtil.Width - 2 * label.Left;		
 
-		TextBox updatedTB = new TextBox();
-		updatedTB.Text = "";
-		updatedTB.Top = temp.Top + 20;
-		updatedTB.Left = temp.Left;
-		updatedTB.Width = temp.Width;
-		updatedTB.TextChanged += new EventHandler(tb1_TextChanged);
-		textBoxServerDMXC = updatedTB;
+		TextBox textBox = new TextBox();
+		textBox.Text = "";
+		textBox.Top = label.Top + 20;
+		textBox.Left = label.Left;
+		textBox.Width = label.Width;
+		textBox.TextChanged += new EventHandler(textBoxServerDMXC_TextChanged);
+		textBoxServerDMXC = textBox;
 
 		if (save.HasSetting("tcpLastConnectedHost"))
 		{
-		    updatedTB.Text = save.GetSetting("tcpLastConnectedHost");
+		    textBox.Text = save.GetSetting("tcpLastConnectedHost");
 		}
 
-		form.panelConUtil.Controls.Add(temp);
-		form.panelConUtil.Controls.Add(updatedTB);
+		form.panelConUtil.Controls.Add(label);
+		form.panelConUtil.Controls.Add(textBox);
 
 		if (showMCConnection)
 		{
@@ -116,54 +116,54 @@ namespace PDAAnwendung.Connection
 		    // MC replies are delimited by '|' while DMXC replies use a newline.
 		    mcConnection.Delimiter = "|";
 
-		    temp = new Label();
-		    temp.Text = language.GetTranslation("labelMCConnection");
-		    temp.Top = updatedTB.Top + 30;
-		    temp.Left = 5;
-		    temp.Width = form.panelConUtil.Width - 2 * temp.Left;
+		    label = new Label();
+		    label.Text = language.GetTranslation("labelMCConnection");
+		    label.Top = textBox.Top + 30;
+		    label.Left = 5;
+		    label.Width = form.panelConUtil.Width - 2 * label.Left;
 
-		    CheckBox updatedCB= new CheckBox();
-		    updatedCB.Left = temp.Left;
-		    updatedCB.Width = temp.Width;
-		    updatedCB.Top = temp.Top + 20;			
-		    updatedCB.Text = language.GetTranslation("checkBoxMCConnection");
-		    updatedCB.CheckStateChanged +=new EventHandler(mcCheckbox_CheckStateChanged);
-		    checkBoxCopy = updatedCB;
+		    CheckBox checkBox= new CheckBox();
+		    checkBox.Left = label.Left;
+		    checkBox.Width = label.Width;
+		    checkBox.Top = label.Top + 20;			
+		    checkBox.Text = language.GetTranslation("checkBoxMCConnection");
+		    checkBox.CheckStateChanged +=new EventHandler(mcCheckbox_CheckStateChanged);
+		    checkBoxCopy = checkBox;
 
-		    updatedTB = new TextBox();
-		    updatedTB.Text = "";
-		    updatedTB.Top = updatedCB.Top + 20;
-		    updatedTB.Left = updatedCB.Left;
-		    updatedTB.Width = updatedCB.Width;
-		    textBoxServerMC = updatedTB;
-		    mcConnection.textBoxServerMC = updatedTB;
+		    textBox = new TextBox();
+		    textBox.Text = "";
+		    textBox.Top = checkBox.Top + 20;
+		    textBox.Left = checkBox.Left;
+		    textBox.Width = checkBox.Width;
+		    textBoxServerMC = textBox;
+		    mcConnection.textBoxServerMC = textBox;
 
 		    if (save.HasSetting("tcpLastConnectedHostMC"))
 		    {
-			updatedTB.Text = save.GetSetting("tcpLastConnectedHostMC");
+			textBox.Text = save.GetSetting("tcpLastConnectedHostMC");
 		    }
 
-		    Button updatedButton = new Button();
-		    updatedButton.Height = 24;
-		    updatedButton.Width = updatedTB.Width;
-		    updatedButton.Left = updatedTB.Left;
-		    updatedButton.Top = updatedTB.Top + 30;
-		    buttonConnectMC = updatedButton;
-		    updatedButton.Text = language.GetTranslation("buttonConnect");
-		    updatedButton.Click += new EventHandler(mcConnect_Click);
+		    Button button = new Button();
+		    button.Height = 24;
+		    button.Width = textBox.Width;
+		    button.Left = textBox.Left;
+		    button.Top = textBox.Top + 30;
+		    buttonConnectMC = button;
+		    button.Text = language.GetTranslation("buttonConnect");
+		    button.Click += new EventHandler(mcConnect_Click);
 
 
-		    form.panelConUtil.Controls.Add(temp);
-		    form.panelConUtil.Controls.Add(updatedCB);
-		    form.panelConUtil.Controls.Add(updatedTB);
-		    form.panelConUtil.Controls.Add(updatedButton);
+		    form.panelConUtil.Controls.Add(label);
+		    form.panelConUtil.Controls.Add(checkBox);
+		    form.panelConUtil.Controls.Add(textBox);
+		    form.panelConUtil.Controls.Add(button);
 		}
 	}
 
        /// <summary>
        /// Copies the text in the server textbox for the DMXC network to the server textbox for the MC network
        /// </summary>
-      private void tb1_TextChanged(object sender, EventArgs e)
+      private void textBoxServerDMXC_TextChanged(object sender, EventArgs e)
        {
            if (checkBoxCopy != null && checkBoxCopy.Checked && textBoxServerMC != null)
            {
@@ -226,7 +226,7 @@ namespace PDAAnwendung.Connection
        /// <summary>
        /// Wrapper Method
        /// </summary>
-    	private new void receiveTimer_Tick(object sender, EventArgs e)
+    	private void receiveTimer_Tick(object sender, EventArgs e)
     	{
 		CheckReceive();
 	}
@@ -309,14 +309,14 @@ namespace PDAAnwendung.Connection
 		{
 			if (textBoxServerMC != null)
 			{	
-				textBoxServerMC.Enabled = mcConnection.Connected ? false : true;
+				textBoxServerMC.Enabled = !mcConnection.Connected;
 			}
 			if (checkBoxCopy != null)
 			{
-				checkBoxCopy.Enabled = mcConnection.Connected ? false : true;
+				checkBoxCopy.Enabled = !mcConnection.Connected;
 				// Overrides the line above when the checkbox exists, so copying from the DMXC
 				// field also locks the MC field.
-				textBoxServerMC.Enabled = mcConnection.Connected || checkBoxCopy.Checked ? false : true;
+				textBoxServerMC.Enabled = !(mcConnection.Connected || checkBoxCopy.Checked);
 			}
 			buttonConnectMC.Text = mcConnection.Connected ? language.GetTranslation("buttonDisconnect") :
 				language.GetTranslation("buttonConnect");
@@ -525,11 +525,11 @@ namespace PDAAnwendung.Connection
 			{
 				try 
 				{
-					int temp = Convert.ToInt32(bytes[i], 10);
+					int octet = Convert.ToInt32(bytes[i], 10);
 					// An octet outside 0..255 or a non-numeric part falls through to a DNS lookup
 					// of the whole string instead of being rejected.
-					if (temp > 255 || temp < 0) throw new Exception();
-					add +=  (long) temp << (i * 8);
+					if (octet > 255 || octet < 0) throw new Exception();
+					add +=  (long) octet << (i * 8);
 				}
 				catch
 				{
@@ -628,10 +628,8 @@ namespace PDAAnwendung.Connection
 
 	private Socket getSocketInstance()
 	{
-	      	Socket instance = new Socket(AddressFamily.InterNetwork, SocketType.Stream,
+	      	return new Socket(AddressFamily.InterNetwork, SocketType.Stream,
                 ProtocolType.Tcp);
-		
-            return instance;
 	}
     }
 }

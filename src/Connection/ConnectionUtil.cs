@@ -84,12 +84,12 @@ namespace PDAAnwendung.Connection
 		/// </summary>
 		public static byte[] StringToByte(string Value)
 		{
-			char[] tmp = Value.ToCharArray();
-			byte[] ausgabe = new byte[tmp.Length];
+			char[] chars = Value.ToCharArray();
+			byte[] ausgabe = new byte[chars.Length];
 
-			for(int i = 0; i < tmp.Length; i++)
+			for(int i = 0; i < chars.Length; i++)
 			{
-				ausgabe[i] = (byte)tmp[i];
+				ausgabe[i] = (byte)chars[i];
 			}
 
 			return ausgabe;
