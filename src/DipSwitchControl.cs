@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Drawing;
 
@@ -9,7 +8,6 @@ namespace PDAAnwendung
 	public partial class DipSwitchControl : System.Windows.Forms.Control
 	{
 		public delegate void DipChangedEvent(int newValue);
-		private DipChangedEvent dipChanged;
 		
 		private const int textHeight = 15;
 		private const int switchOffset = 5;
@@ -330,19 +328,7 @@ namespace PDAAnwendung
 			}
 		}
 		
-		public event DipChangedEvent OnDipChanged
-		{
-			[MethodImpl(MethodImplOptions.Synchronized)]
-			add
-			{
-				dipChanged = (DipChangedEvent) Delegate.Combine(dipChanged, value);
-			}
-			[MethodImpl(MethodImplOptions.Synchronized)]
-			remove
-			{
-				dipChanged = (DipChangedEvent) Delegate.Remove(dipChanged, value);
-			}
-		}
+		public event DipChangedEvent OnDipChanged;
 
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
@@ -382,9 +368,9 @@ namespace PDAAnwendung
 
 					// The event fires only for clicks that hit a switch, after Value has been
 					// updated and redrawn.
-					if(dipChanged != null)
+					if(OnDipChanged != null)
 					{
-						dipChanged(this.Value);
+						OnDipChanged(this.Value);
 					}
 
 					break;
